@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Windows.Devices.Enumeration;
-using WinUIEx;
 
 namespace AsystentDrukowania
 {

@@ -1,6 +1,4 @@
-using AsystentDrukowania.Messages;
 using AsystentDrukowania.Models;
-using AsystentDrukowania.Utils;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
