@@ -105,14 +105,17 @@ namespace AsystentDrukowania
             messageWebSocket.ConnectAsync(new Uri(config.ws_uri)).Wait();
 
             // The subscription_succeeded event sets this flag on the receive handler's thread.
-            // This loop polls it for at most 10 × 1 s and throws if it never arrives, so Init
-            // fails instead of starting the timers.
+            // This loop polls it for at most 10 × 1 s and, if it never arrives, closes the socket
+            // and throws, so Init fails instead of starting the timers.
             int loop = 10;
             while (!subscriptionSucceeded && loop-- > 0)
                 await Task.Delay(1000);
             
             if (!subscriptionSucceeded) 
+            {
+                messageWebSocket.Close(1000, "Connect to WS failed");
                 throw new InvalidOperationException("Connect to WS failed");
+            }
         }
         
         private async void WebSocket_MessageReceived(MessageWebSocket sender, MessageWebSocketMessageReceivedEventArgs args)
@@ -245,7 +248,7 @@ namespace AsystentDrukowania
             OnLogger?.Invoke($"Print PrintJob #{data.id}");
             // The print process is started and not waited on. Its exit code is never checked, and
             // the file stays in place.
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
         }
 
         public class MessageResponse

@@ -24,7 +24,7 @@ namespace AsystentDrukowania.Models
         public partial bool Processing { get; set; } = false;
 
         public bool IsLoaded { get; private set; } = false;
-        public bool IsDone { get; private set; } = false;
+        public bool IsDone { get; set; } = false;
 
         // Send to AppWindow
         public static event Action<int /* ConfigID */, bool /* isWorking */>? SetWorkingHandler;
@@ -65,8 +65,8 @@ namespace AsystentDrukowania.Models
         }
 
         /// <summary>
-        /// A missing file or JSON that deserializes to null leaves IsLoaded false and starts no
-        /// worker.
+        /// A missing file, malformed JSON or JSON that deserializes to null leaves IsLoaded false
+        /// and starts no worker.
         /// </summary>
         public async Task Load()
         {
@@ -77,7 +77,15 @@ namespace AsystentDrukowania.Models
                 // Odczyt pliku
                 string fileContent = await FileIO.ReadTextAsync(fileConfig);
 
-                var ConfigFile = JsonSerializer.Deserialize<ConfigNode>(fileContent);
+                ConfigNode? ConfigFile;
+                try
+                {
+                    ConfigFile = JsonSerializer.Deserialize<ConfigNode>(fileContent);
+                }
+                catch (JsonException)
+                {
+                    return;
+                }
                 if (ConfigFile is not null)
                 {
                     Config = ConfigFile;

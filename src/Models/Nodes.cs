@@ -22,6 +22,9 @@ namespace AsystentDrukowania.Models
         /// </summary>
         public async void LoadNodes()
         {
+            // A running worker keeps its setup alive, so the finalizer can't end it: each dropped
+            // setup is told to stop here.
+            foreach (var node in Items) node.IsDone = true;
             Items.Clear();
             await GetFilesInFolderAsync();
         }

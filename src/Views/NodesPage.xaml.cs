@@ -14,6 +14,8 @@ namespace AsystentDrukowania.Views
         public NodesPage()
         {
             nodes = App.GetNodes;
+            // One cached page for every visit, so the static events below gain no second handler.
+            NavigationCacheMode = NavigationCacheMode.Required;
             Node.SetWorkingHandler += SetIsWorking;
             Node.ProcessingIndicator += ProcessingIndicator;
             this.InitializeComponent();
