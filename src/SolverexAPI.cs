@@ -32,7 +32,7 @@ namespace AsystentDrukowania
         private bool subscriptionSucceeded;
         private Timer? heartbeatTimer;
         private Timer? printersTimer;
-        private int refreshToken;
+        private int tokenUses;
 
 
         public SolverexAPI(ConfigNode config, string folderPath)
@@ -89,9 +89,9 @@ namespace AsystentDrukowania
             // A token is reused while one exists and the counter stays at 10 or below, so with a
             // token in hand calls 1–10 return early and the 11th resets the counter and
             // authenticates again. With no token, every call authenticates.
-            if (!string.IsNullOrEmpty(httpApi.AccessToken) && ++refreshToken <= 10) return;
+            if (!string.IsNullOrEmpty(httpApi.AccessToken) && ++tokenUses <= 10) return;
 
-            refreshToken = 0;
+            tokenUses = 0;
             await httpApi.Auth();
         }
         private async Task StartMessageWebSocket()
@@ -205,9 +205,9 @@ namespace AsystentDrukowania
             OnLogger?.Invoke($"WS Send: {messageJson}");
         }
 
-        public async Task<string?> AuthChannel(string scoket_id)
+        public async Task<string?> AuthChannel(string socketId)
         {
-            return await httpApi.AuthChannel(new { socket_id = scoket_id, channel_name = config.ws_channel });
+            return await httpApi.AuthChannel(new { socket_id = socketId, channel_name = config.ws_channel });
         }
 
         private void HeartbeatTimer(object? state)
@@ -228,10 +228,10 @@ namespace AsystentDrukowania
         private async Task GetPrintJob(PrintJobData data)
         {
             // Files are named by job id, so a repeated id writes to the same path.
-            string localFolderPath = Path.Combine(folderPath, "files/" + data.id.ToString() + ".pdf");
+            string localFilePath = Path.Combine(folderPath, "files/" + data.id.ToString() + ".pdf");
 
             // If the download fails, the job is dropped without printing.
-            if (!await httpApi.DownloadPrint(data.id, localFolderPath))
+            if (!await httpApi.DownloadPrint(data.id, localFilePath))
                 return;
 
             ProcessStartInfo? startInfo = new ProcessStartInfo("SumatraPDF.exe");
@@ -242,7 +242,7 @@ namespace AsystentDrukowania
             // The printer name is a separate ArgumentList entry, so names containing spaces are
             // quoted for the child process.
             startInfo.ArgumentList.Add(data.printer);
-            startInfo.ArgumentList.Add(localFolderPath);
+            startInfo.ArgumentList.Add(localFilePath);
 
             startInfo.UseShellExecute = false;
             OnLogger?.Invoke($"Print PrintJob #{data.id}");

@@ -77,18 +77,18 @@ namespace AsystentDrukowania.Models
                 // Odczyt pliku
                 string fileContent = await FileIO.ReadTextAsync(fileConfig);
 
-                ConfigNode? ConfigFile;
+                ConfigNode? loadedConfig;
                 try
                 {
-                    ConfigFile = JsonSerializer.Deserialize<ConfigNode>(fileContent);
+                    loadedConfig = JsonSerializer.Deserialize<ConfigNode>(fileContent);
                 }
                 catch (JsonException)
                 {
                     return;
                 }
-                if (ConfigFile is not null)
+                if (loadedConfig is not null)
                 {
-                    Config = ConfigFile;
+                    Config = loadedConfig;
                     IsLoaded = true;
 
                     // Start
@@ -123,14 +123,14 @@ namespace AsystentDrukowania.Models
         {
             ProcessStartInfo LaunchMyFolder = new ProcessStartInfo()
             {
-                FileName = GetFolederPath(),
+                FileName = GetFolderPath(),
                 UseShellExecute = true,
                 Verb = "open"
             };
             Process.Start(LaunchMyFolder);
         }
 
-        private string GetFolederPath()
+        private string GetFolderPath()
         {
             // This is the same per-setup folder the constructor creates, e.g. "...\LocalState\7".
             return storageFolder.Path + "\\" + ConfigId.ToString();
@@ -164,7 +164,7 @@ namespace AsystentDrukowania.Models
                     {
                         if (this.IsLoaded)
                         {
-                            solverexAPI = new SolverexAPI(this.Config, GetFolederPath());
+                            solverexAPI = new SolverexAPI(this.Config, GetFolderPath());
                             solverexAPI.OnLogger += OnLoggerMessage;
                             solverexAPI.OnProcessing += OnProcessingIndicator;
                         }

@@ -60,10 +60,10 @@ namespace AsystentDrukowania.Models
                 if (item.IsOfType(StorageItemTypes.File) && item.Name.EndsWith("_config.json"))
                 {
                     // "12_config.json" splits to "12". A non-numeric prefix makes int.Parse throw.
-                    var ConfigFilename = item.Name.Split('_');
+                    var nameParts = item.Name.Split('_');
                     // Loads are not awaited, so setups appear in completion order, not folder
                     // order.
-                    LoadNode(int.Parse(ConfigFilename[0]));
+                    LoadNode(int.Parse(nameParts[0]));
                 }
             }
         }

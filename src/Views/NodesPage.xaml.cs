@@ -25,11 +25,11 @@ namespace AsystentDrukowania.Views
             Node.SetWorkingHandler -= SetIsWorking;
             Node.ProcessingIndicator -= ProcessingIndicator;
         }
-        void SetIsWorking(int configId, bool worinking)
+        void SetIsWorking(int configId, bool isWorking)
         {
             // Events arrive off the UI thread, so list updates are queued onto the page's
             // dispatcher.
-            DispatcherQueue.TryEnqueue(() => nodes.setIsWorking(configId, worinking));
+            DispatcherQueue.TryEnqueue(() => nodes.setIsWorking(configId, isWorking));
         }
         void ProcessingIndicator(int configId)
         {
