@@ -33,9 +33,7 @@ namespace AsystentDrukowania
             foreach (var device in devices)
             {
                 // Name is the display name; Id is the system device identifier.
-                PrinterInfo printerInfo = new PrinterInfo(device.Name, device.Id);
-
-                printers.Add(printerInfo);
+                printers.Add(new PrinterInfo(device.Name, device.Id));
             }
             return printers;
         }

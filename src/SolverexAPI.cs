@@ -193,7 +193,7 @@ namespace AsystentDrukowania
                 }
             };
 
-            string messageJson = JsonSerializer.Serialize(message).ToString();
+            string messageJson = JsonSerializer.Serialize(message);
             var socketOutputStream = messageWebSocket?.OutputStream;
 
             using var writer = new DataWriter(socketOutputStream);
@@ -234,7 +234,7 @@ namespace AsystentDrukowania
             if (!await httpApi.DownloadPrint(data.id, localFilePath))
                 return;
 
-            ProcessStartInfo? startInfo = new ProcessStartInfo("SumatraPDF.exe");
+            ProcessStartInfo startInfo = new ProcessStartInfo("SumatraPDF.exe");
 
             startInfo.ArgumentList.Add(" ");
             startInfo.ArgumentList.Add("-silent");

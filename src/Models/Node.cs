@@ -6,7 +6,6 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Windows.Storage;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace AsystentDrukowania.Models
 {
